@@ -1,0 +1,119 @@
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Collections.Generic;
+using System.Drawing.Imaging;
+using System.Globalization;
+
+using OpenTK;
+using OpenTK.Input;
+using OpenTK.Graphics.OpenGL;
+
+namespace GpuBoids
+{
+    class VectorField
+    {
+        /// <summary>
+        /// Dimensions are those of the most recently loaded file.
+        /// </summary>
+        private int w, h, d, maxFrames;
+        private float[] voxels;
+        private List<float[]> frameVoxels;
+
+        public VectorField()
+        {
+        }
+
+        /// <summary>
+        /// File format: width, height and depth, then w*h*d*3 comma-separated floats. Empty
+        /// entries, such as after a trailing comma, stay zero.
+        /// </summary>
+        public float[] LoadFromFile(String file)
+        {
+            // read whole file and split values at commas
+            String[] values = System.IO.File.ReadAllText(file).Split(new char[] { ',' });
+            w = int.Parse(values[0]);
+            h = int.Parse(values[1]);
+            d = int.Parse(values[2]);
+
+            float[] newVoxels = new float[w * h * d * 3];
+            for (int i = 3; i < values.Length; ++i)
+            {
+                String val = values[i];
+                if (val.Length > 0)
+                {
+                    // InvariantCulture keeps '.' as the decimal separator whatever the system
+                    // locale. More values than w*h*d*3 throw an out-of-range error.
+                    newVoxels[i - 3] = float.Parse(val, CultureInfo.InvariantCulture);
+                }
+            }
+
+            voxels = newVoxels;
+            
+            return newVoxels;
+        }
+
+        /// <summary>
+        /// Loads up to maxFrames files in the order GetFiles returns, which is not guaranteed to be
+        /// sorted by name.
+        /// </summary>
+        public void LoadFramesFromFolder(String folder, int maxFrames = 50)
+        {
+            this.maxFrames = maxFrames;
+
+            DirectoryInfo d = new DirectoryInfo(folder);
+            FileInfo[] Files = d.GetFiles("*.txt");
+            frameVoxels = new List<float[]>();
+
+            int i = 0;
+            foreach (FileInfo file in Files)
+            {
+                if (i >= maxFrames) break;
+                String shortName = file.Name;
+                String longName = Path.Combine(folder, shortName);
+                frameVoxels.Add(LoadFromFile(longName));
+                ++i;
+            }
+        }
+
+        public int getWidth()
+        {
+            return w;
+        }
+
+        public int getHeight()
+        {
+            return h;
+        }
+
+        public int getDepth()
+        {
+            return d;
+        }
+
+        public float[] getVoxelData()
+        {
+            return voxels;
+        }
+
+        public float[] getVoxelDataForFrame(int frame)
+        {
+            return frameVoxels[frame];
+        }
+
+        /// <summary>
+        /// Example: maxFrames 50, fps 25 gives a 2 s loop; at 3 s after start, loops = 1.5, giving
+        /// frame 25. Before startTime the result is 0.
+        /// </summary>
+        public int getVecFieldFrame(float time, float startTime, float fps)
+        {
+            float animTime = Math.Max(time - startTime, 0);
+            float totalVecFieldTime = maxFrames / (float)fps;
+            float loops = animTime / totalVecFieldTime;
+
+            // Uses maxFrames, not the number actually loaded, so fewer files than maxFrames lets
+            // the index go past the list.
+            return (int)Math.Floor((loops - (float)Math.Floor(loops)) * maxFrames);
+        }
+    }
+}
