@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Pipes;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing.Imaging;
 using System.Globalization;
 
@@ -54,15 +55,14 @@ namespace GpuBoids
         }
 
         /// <summary>
-        /// Loads up to maxFrames files in the order GetFiles returns, which is not guaranteed to be
-        /// sorted by name.
+        /// Loads up to maxFrames files in name order, since GetFiles returns them in no set order.
         /// </summary>
         public void LoadFramesFromFolder(String folder, int maxFrames = 50)
         {
             this.maxFrames = maxFrames;
 
             DirectoryInfo d = new DirectoryInfo(folder);
-            FileInfo[] Files = d.GetFiles("*.txt");
+            FileInfo[] Files = d.GetFiles("*.txt").OrderBy(f => f.Name, StringComparer.Ordinal).ToArray();
             frameVoxels = new List<float[]>();
 
             int i = 0;

@@ -10,6 +10,7 @@ using System.Runtime.Remoting.Messaging;
 using System.Runtime;
 using NAudio.Dsp;
 using NAudio.Wave;
+using PixelFormat = OpenTK.Graphics.OpenGL.PixelFormat;
 
 namespace GpuBoids
 {
@@ -130,6 +131,35 @@ namespace GpuBoids
             if (GL.CheckFramebufferStatus(FramebufferTarget.Framebuffer) != FramebufferErrorCode.FramebufferComplete)
             {
                 System.Console.WriteLine("Error creating pos vel fbo!");
+            }
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
+
+            return fbo;
+        }
+
+        /// <summary>
+        /// Binds count to attachment 0, velocity to attachment 1 and position to attachment 2; a
+        /// shader writing three outputs maps them in that order.
+        /// </summary>
+        public int genNearestNeighbourFBOWithTextures(int countTexId, int velTexId, int posTexId, int depthBufId)
+        {
+            int fbo = GL.GenFramebuffer();
+            GL.BindFramebuffer(FramebufferTarget.Framebuffer, fbo);
+            GL.FramebufferTexture(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment0, countTexId, 0);
+            GL.FramebufferTexture(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment1, velTexId, 0);
+            GL.FramebufferTexture(FramebufferTarget.Framebuffer, FramebufferAttachment.ColorAttachment2, posTexId, 0);
+
+            GL.FramebufferRenderbuffer(FramebufferTarget.Framebuffer, FramebufferAttachment.DepthAttachment, RenderbufferTarget.Renderbuffer, depthBufId);
+
+            DrawBuffersEnum[] buffers = new DrawBuffersEnum[]{
+                 DrawBuffersEnum.ColorAttachment0,
+                 DrawBuffersEnum.ColorAttachment1,
+                 DrawBuffersEnum.ColorAttachment2
+            };
+            GL.DrawBuffers(3, buffers);
+            if (GL.CheckFramebufferStatus(FramebufferTarget.Framebuffer) != FramebufferErrorCode.FramebufferComplete)
+            {
+                System.Console.WriteLine("Error creating nearest neighbour fbo!");
             }
             GL.BindFramebuffer(FramebufferTarget.Framebuffer, 0);
 

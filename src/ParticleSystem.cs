@@ -121,7 +121,7 @@ namespace GpuBoids {
         void genVelFieldTexture(){
 
             VectorField vf = new VectorField();
-            vf.LoadFramesFromFolder("ParticleSystem\\explosion_voxels", 50);
+            vf.LoadFramesFromFolder("ParticleSystem/explosion_voxels", 50);
             // Starts with frame 0. bindPhysicsUniforms replaces the voxel data on every step.
             velFieldTexture = texGen.gen3dTexture(vf.getWidth(), vf.getHeight(), vf.getDepth(), vf.getVoxelDataForFrame(0));
             vecField = vf;
@@ -342,7 +342,7 @@ namespace GpuBoids {
             GL.Enable(EnableCap.Blend);
 
             GL.BlendEquation(BlendEquationMode.FuncAdd);
-            GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);
+            GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
 
             GL.BindFramebuffer(FramebufferTarget.Framebuffer, nnFboID);
 
@@ -573,7 +573,7 @@ namespace GpuBoids {
             GL.DepthMask(false);
 
             GL.BlendEquation(BlendEquationMode.FuncAdd);
-            GL.BlendFunc(BlendingFactor.One, BlendingFactor.One);
+            GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.One);
 
             GL.PointSize(1.0f);
             GL.Enable(EnableCap.PointSmooth);

@@ -166,34 +166,33 @@ namespace GpuBoids
                 int count = 0;                    //index counter
 
                 System.Drawing.Imaging.BitmapData bitmapPixelData = null;
-                var bytePerPixel = 6;
+                var bytePerPixel = 3;
                 try
                 {
                     //lock place in memory of bitmap to iterate it brutally all fast and stuff
-                    bitmapPixelData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format48bppRgb);
-                    Half* scan0 = (Half*)bitmapPixelData.Scan0.ToPointer(); //0 scan
+                    bitmapPixelData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, bitmap.Width, bitmap.Height), System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                    byte* scan0 = (byte*)bitmapPixelData.Scan0.ToPointer(); //0 scan
 
                     var stride = bitmapPixelData.Stride;
                     // Rows are padded up to a multiple of four bytes. For example, width 3 gives
-                    // 18 bytes of pixels, a 20-byte stride and 2 bytes of padding, which is one
-                    // Half step.
+                    // 9 bytes of pixels, a 12-byte stride and 3 bytes of padding.
                     var padding = stride - bitmapPixelData.Width * bytePerPixel;
 
                     for (int i = 0; i < bitmapPixelData.Height; ++i)
                     {
                         for (int j = 0; j < bitmapPixelData.Width; ++j)
                         {
-                            // GDI+ stores pixels in blue-green-red order, so elements 2, 1 and 0
+                            // GDI+ stores pixels in blue-green-red order, so bytes 2, 1 and 0
                             // give red, green and blue.
-                            bitmapData[count++] = (float)scan0[2] * 65000;
-                            bitmapData[count++] = (float)scan0[1] * 65000;
-                            bitmapData[count++] = (float)*scan0 * 65000;
+                            bitmapData[count++] = scan0[2] / 255f;
+                            bitmapData[count++] = scan0[1] / 255f;
+                            bitmapData[count++] = *scan0 / 255f;
                             bitmapData[count++] = 1.0f;
 
                             scan0 += 3;//R+G+B
                         }
                         //skip row padding
-                        scan0 += padding / sizeof(Half);
+                        scan0 += padding;
                     }
                 }
                 finally
@@ -248,9 +247,10 @@ namespace GpuBoids
         public virtual void Draw()
         {
             GL.BindBuffer(BufferTarget.ElementArrayBuffer, faceBufferHandle);
-            // The index type must match the width chosen in createFaceBuffer.
+            // The index type must match the width chosen in createFaceBuffer, and vertexCount
+            // already holds the number of indices.
             DrawElementsType indexType = bigIndex ? DrawElementsType.UnsignedInt : DrawElementsType.UnsignedShort;
-            GL.DrawElements(OpenTK.Graphics.OpenGL.PrimitiveType.Triangles, vertexCount * 3, indexType, IntPtr.Zero);
+            GL.DrawElements(OpenTK.Graphics.OpenGL.PrimitiveType.Triangles, vertexCount, indexType, IntPtr.Zero);
         }
 
         public Matrix4 getModelMatrix()

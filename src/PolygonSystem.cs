@@ -70,29 +70,29 @@ namespace GpuBoids
         public void setup()
         {
             textureShaderProgram = new ShaderProgram();
-            textureShaderProgram.attachShader(ShaderType.VertexShader, "PolygonSystem\\Shader\\Polygon.vert");
-            textureShaderProgram.attachShader(ShaderType.FragmentShader, "PolygonSystem\\Shader\\Polygon.frag");
+            textureShaderProgram.attachShader(ShaderType.VertexShader, "PolygonSystem/Shader/Polygon.vert");
+            textureShaderProgram.attachShader(ShaderType.FragmentShader, "PolygonSystem/Shader/Polygon.frag");
             textureShaderProgram.link();
 
             fftShaderProgram = new ShaderProgram();
-            fftShaderProgram.attachShader(ShaderType.VertexShader, "PolygonSystem\\Shader\\FFTShader.vert");
-            fftShaderProgram.attachShader(ShaderType.FragmentShader, "PolygonSystem\\Shader\\FFTShader.frag");
+            fftShaderProgram.attachShader(ShaderType.VertexShader, "PolygonSystem/Shader/FFTShader.vert");
+            fftShaderProgram.attachShader(ShaderType.FragmentShader, "PolygonSystem/Shader/FFTShader.frag");
             fftShaderProgram.link();
 
             string[] lightmappedTexturePaths = {
-            "PolygonSystem\\resources\\room_scene\\lm0.tif",
-            "PolygonSystem\\resources\\room_scene\\lm1.tif",
-            "PolygonSystem\\resources\\room_scene\\lm2.tif",
-            "PolygonSystem\\resources\\room_scene\\lm3.tif",
-            "PolygonSystem\\resources\\room_scene\\lm_ambient.tif"
+            "PolygonSystem/resources/room_scene/lm0.tif",
+            "PolygonSystem/resources/room_scene/lm1.tif",
+            "PolygonSystem/resources/room_scene/lm2.tif",
+            "PolygonSystem/resources/room_scene/lm3.tif",
+            "PolygonSystem/resources/room_scene/lm_ambient.tif"
         };
             string[] ceilTexture = {
-            "PolygonSystem\\resources\\room_scene\\white.jpg"
+            "PolygonSystem/resources/room_scene/white.jpg"
         };
 
             room = new ObjFilePolygonObject(
                 textureShaderProgram.getProgramHandle(),
-                "PolygonSystem\\resources\\room_scene\\room.obj",
+                "PolygonSystem/resources/room_scene/room.obj",
                 new Vector3(0.0f, 0.0f, 0.0f),
                 1.0f,
                 lightmappedTexturePaths
@@ -100,11 +100,22 @@ namespace GpuBoids
 
             ceil_light = new ObjFilePolygonObject(
                 textureShaderProgram.getProgramHandle(),
-                "PolygonSystem\\resources\\room_scene\\ceil.obj",
+                "PolygonSystem/resources/room_scene/ceil.obj",
                 new Vector3(0.0f, 0.0f, 0.0f),
                 1.0f,
                 ceilTexture
             );
+
+            for (int i = 0; i < spherePositions.Length; i++)
+            {
+                sphereObjecs.Add(new ObjFilePolygonObject(
+                    fftShaderProgram.getProgramHandle(),
+                    "PolygonSystem/resources/room_scene/sphere.obj",
+                    spherePositions[i],
+                    sphereRadii[i],
+                    ceilTexture
+                ));
+            }
 
             // Depth testing stays on for every later pass, including the shadow pass.
             GL.Enable(EnableCap.DepthTest);
