@@ -15,7 +15,7 @@ namespace GpuBoids
     /// </summary>
     class DemoMain
     {
-        private const int particleCount = 128 * 128;
+        private const int particleCount = 256 * 256;
         private const int shadowMapWidth = 512;
         private const int fftLength = 1024;
         private const int bandCount = 13;
@@ -66,7 +66,7 @@ namespace GpuBoids
             particleSystem.Setup();
 
             musicReader = new WaveFileReader("music.wav");
-            sampleAggregator = new SampleAggregator(musicReader.ToSampleProvider(), fftLength, 8.0);
+            sampleAggregator = new SampleAggregator(musicReader.ToSampleProvider(), fftLength, 24.0);
             sampleAggregator.FftCalculated += OnFftCalculated;
             waveOut = new WaveOutEvent();
             waveOut.Init(sampleAggregator);

@@ -49,15 +49,10 @@ namespace GpuBoids
             }
         }
 
-        public void Stop()
+        public void Dispose()
         {
             stopped = true;
             if (thread != null) thread.Join();
-        }
-
-        public void Dispose()
-        {
-            Stop();
         }
     }
 }

@@ -18,6 +18,6 @@ void main()
 
     // Slow particles blue, fast ones orange; crowded cells a little whiter.
     color = mix(vec3(0.1, 0.3, 0.9), vec3(1.0, 0.5, 0.1), clamp(speed / 1.5, 0.0, 1.0));
-    color = (color + vec3(clamp(crowd / 50.0, 0.0, 0.5))) * 0.5;
+    color = (color + vec3(clamp(crowd / 50.0, 0.0, 0.5))) * 0.25;
     gl_Position = mvp * vec4(pos, 1.0);
 }
