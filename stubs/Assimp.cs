@@ -131,16 +131,14 @@ namespace Assimp
                     scene.Materials.Add(material);
                     names.Add(parts[1]);
                 }
-                else if (material != null && (parts[0] == "Ka" || parts[0] == "Kd" || parts[0] == "Ks" || parts[0] == "Ns"))
+                else if (material != null)
                 {
-                    Vector3D c = ReadVector(parts);
-                    var colour = new Color4D(c.X, c.Y, c.Z, 1.0f);
                     switch (parts[0])
                     {
-                        case "Ka": material.ColorAmbient = colour; break;
-                        case "Kd": material.ColorDiffuse = colour; break;
-                        case "Ks": material.ColorSpecular = colour; break;
-                        case "Ns": material.Shininess = c.X; break;
+                        case "Ka": material.ColorAmbient = ReadColour(parts); break;
+                        case "Kd": material.ColorDiffuse = ReadColour(parts); break;
+                        case "Ks": material.ColorSpecular = ReadColour(parts); break;
+                        case "Ns": material.Shininess = ReadVector(parts).X; break;
                     }
                 }
             }
@@ -152,6 +150,12 @@ namespace Assimp
             for (int i = 1; i < parts.Length && i <= 3; i++)
                 v[i - 1] = float.Parse(parts[i], CultureInfo.InvariantCulture);
             return new Vector3D(v[0], v[1], v[2]);
+        }
+
+        private static Color4D ReadColour(string[] parts)
+        {
+            Vector3D c = ReadVector(parts);
+            return new Color4D(c.X, c.Y, c.Z, 1.0f);
         }
 
         private static int Index(string text, int count)

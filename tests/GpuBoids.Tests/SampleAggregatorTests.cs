@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NAudio.Wave;
-using NAudio.Wave.SampleProviders;
 using Xunit;
 
 namespace GpuBoids.Tests
