@@ -102,18 +102,16 @@ namespace GpuBoids
         }
 
         /// <summary>
-        /// Example: maxFrames 50, fps 25 gives a 2 s loop; at 3 s after start, loops = 1.5, giving
-        /// frame 25. Before startTime the result is 0.
+        /// Example: 50 frames loaded, fps 25 gives a 2 s loop; at 3 s after start, loops = 1.5,
+        /// giving frame 25. Before startTime the result is 0.
         /// </summary>
         public int getVecFieldFrame(float time, float startTime, float fps)
         {
             float animTime = Math.Max(time - startTime, 0);
-            float totalVecFieldTime = maxFrames / (float)fps;
+            float totalVecFieldTime = frameVoxels.Count / (float)fps;
             float loops = animTime / totalVecFieldTime;
 
-            // Uses maxFrames, not the number actually loaded, so fewer files than maxFrames lets
-            // the index go past the list.
-            return (int)Math.Floor((loops - (float)Math.Floor(loops)) * maxFrames);
+            return (int)Math.Floor((loops - (float)Math.Floor(loops)) * frameVoxels.Count);
         }
     }
 }

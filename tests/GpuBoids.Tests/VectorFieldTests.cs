@@ -40,6 +40,10 @@ namespace GpuBoids.Tests
             Assert.Equal(25f, field.getVoxelDataForFrame(frame)[0]);
             Assert.Equal(0, field.getVecFieldFrame(0.5f, 1.0f, 25f));
             Assert.Equal(49f, field.getVoxelDataForFrame(49)[0]);
+
+            // Fewer files than maxFrames: the loop runs over the 50 frames that were loaded.
+            field.LoadFramesFromFolder(folder, 80);
+            Assert.Equal(12f, field.getVoxelDataForFrame(field.getVecFieldFrame(3.5f, 1.0f, 25f))[0]);
         }
     }
 }
