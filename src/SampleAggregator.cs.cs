@@ -72,8 +72,7 @@ namespace GpuBoids
                     values[i] = amp*scale;
                 }
 
-                // Throws if no handler is subscribed.
-                FftCalculated(this, values);
+                FftCalculated?.Invoke(this, values);
             }
         }
 

@@ -50,6 +50,17 @@ namespace GpuBoids.Tests
             int peak = Array.IndexOf(spectrum, spectrum.Max());
             Assert.Equal(64, peak);
         }
+
+        [Fact]
+        public void BandValuesCanBePolledWithoutAnFftSubscriber()
+        {
+            var source = new ArraySampleProvider(StereoSine(FftLength), WaveFormat.CreateIeeeFloatWaveFormat(SampleRate, 2));
+            var aggregator = new SampleAggregator(source, FftLength, 1.0);
+
+            aggregator.Read(new float[FftLength * 2], 0, FftLength * 2);
+
+            Assert.Equal(FftLength, aggregator.getBandValues().Length);
+        }
     }
 
     /// <summary>
