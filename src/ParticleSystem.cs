@@ -216,7 +216,7 @@ namespace GpuBoids {
             GL.ShaderSource (vertShader, vertShaderSource);
             GL.ShaderSource (fragShader, fragShaderSource);
             GL.CompileShader (vertShader);
-            // The compile logs are read but discarded. Only the link log decides success.
+            // The compile logs are read but discarded. A failed compile also fails the link.
             GL.GetShaderInfoLog (vertShader);
             GL.CompileShader (fragShader);
             GL.GetShaderInfoLog (fragShader);
@@ -226,13 +226,13 @@ namespace GpuBoids {
             GL.AttachShader (shaderProgram, vertShader);
             GL.AttachShader (shaderProgram, fragShader);
             GL.LinkProgram (shaderProgram);
-            string programInfoLog = GL.GetProgramInfoLog (shaderProgram);
+            int linkStatus;
+            GL.GetProgram (shaderProgram, GetProgramParameterName.LinkStatus, out linkStatus);
             GL.DetachShader (shaderProgram, vertShader);
             GL.DetachShader (shaderProgram, fragShader);
 
-            // Any text in the link log throws, including warnings, so a driver that reports
-            // warnings makes setup fail.
-            if( programInfoLog != ""){
+            // Only a failed link throws; warnings in the link log do not.
+            if( linkStatus == 0){
                 throw new System.Exception("Shader creation failed!");
             }
 
