@@ -230,9 +230,12 @@ namespace GpuBoids {
             GL.GetProgram (shaderProgram, GetProgramParameterName.LinkStatus, out linkStatus);
             GL.DetachShader (shaderProgram, vertShader);
             GL.DetachShader (shaderProgram, fragShader);
+            GL.DeleteShader (vertShader);
+            GL.DeleteShader (fragShader);
 
             // Only a failed link throws; warnings in the link log do not.
             if( linkStatus == 0){
+                GL.DeleteProgram (shaderProgram);
                 throw new System.Exception("Shader creation failed!");
             }
 

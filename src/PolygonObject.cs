@@ -308,8 +308,8 @@ namespace GpuBoids
 
         #region Disposable
         /// <summary>
-        /// Deletes the textures, the vertex array and the vertex buffer, and only when called with
-        /// disposing true.
+        /// Deletes the textures, the vertex array, the vertex buffer and the face buffer, and only
+        /// when called with disposing true.
         /// </summary>
         protected void Dispose(bool disposing)
         {
@@ -322,6 +322,7 @@ namespace GpuBoids
 
                 GL.DeleteVertexArray(vertexArrayHandle);
                 GL.DeleteBuffer(vertexBufferHandle);
+                GL.DeleteBuffer(faceBufferHandle);
             }
         }
 

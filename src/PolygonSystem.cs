@@ -244,8 +244,8 @@ namespace GpuBoids
         }
 
         /// <summary>
-        /// Only the spheres are disposed here. The room, the ceiling light and both shader programs
-        /// are not released by this method.
+        /// Frees what setup() created: the spheres, the room, the ceiling light and both shader
+        /// programs.
         /// </summary>
         public void Dispose()
         {
@@ -253,6 +253,10 @@ namespace GpuBoids
             {
                 sphere.Dispose();
             }
+            room.Dispose();
+            ceil_light.Dispose();
+            textureShaderProgram.Dispose();
+            fftShaderProgram.Dispose();
         }
     }
 }
