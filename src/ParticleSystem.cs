@@ -1,13 +1,10 @@
 using System;
-using System.Linq;
 
 using OpenTK;
 using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
 
 using System.IO;
-
-using Vertex = System.Tuple<OpenTK.Vector3, OpenTK.Vector3>;
 
 namespace GpuBoids {
     /// <summary>

@@ -1,14 +1,4 @@
-using System.Drawing.Imaging;
-
 using OpenTK;
-using OpenTK.Graphics;
-using OpenTK.Graphics.OpenGL;
-
-using OpenTK.Input;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime;
-using NAudio.Dsp;
-using NAudio.Wave;
 
 namespace GpuBoids
 {

@@ -1,7 +1,5 @@
 using System;
 
-using OpenTK;
-
 using NAudio.Dsp;
 using NAudio.Wave;
 

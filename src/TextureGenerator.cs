@@ -1,16 +1,6 @@
 using System;
-using System.Drawing.Imaging;
 
-using OpenTK;
-using OpenTK.Graphics;
 using OpenTK.Graphics.OpenGL;
-
-using OpenTK.Input;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime;
-using NAudio.Dsp;
-using NAudio.Wave;
-using PixelFormat = OpenTK.Graphics.OpenGL.PixelFormat;
 
 namespace GpuBoids
 {

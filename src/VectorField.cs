@@ -1,14 +1,8 @@
 using System;
 using System.IO;
-using System.IO.Pipes;
 using System.Collections.Generic;
 using System.Linq;
-using System.Drawing.Imaging;
 using System.Globalization;
-
-using OpenTK;
-using OpenTK.Input;
-using OpenTK.Graphics.OpenGL;
 
 namespace GpuBoids
 {
