@@ -29,7 +29,7 @@ namespace GpuBoids
 
             depthCubeMap = GL.GenTexture();
             GL.BindTexture(TextureTarget.TextureCubeMap, depthCubeMap);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < faceDirections.Length; i++)
             {
                 GL.TexImage2D(TextureTarget.TextureCubeMapPositiveX + i, 0, PixelInternalFormat.DepthComponent32f,
                     shadowMapWidth, shadowMapWidth, 0, PixelFormat.DepthComponent, PixelType.Float, IntPtr.Zero);
@@ -85,7 +85,7 @@ namespace GpuBoids
 
             Matrix4 projection = Matrix4.CreatePerspectiveFieldOfView((float)Math.PI / 2.0f, 1.0f, near, far);
             int shadowMatricesLoc = GL.GetUniformLocation(program, "shadowMatrices");
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < faceDirections.Length; i++)
             {
                 // OpenTK multiplies row vectors, so the view comes before the projection.
                 Matrix4 shadowMatrix = Matrix4.LookAt(lightPos, lightPos + faceDirections[i], faceUps[i]) * projection;

@@ -117,11 +117,10 @@ namespace GpuBoids {
 
         void genVelFieldTexture(){
 
-            VectorField vf = new VectorField();
-            vf.LoadFramesFromFolder("ParticleSystem/explosion_voxels", 50);
+            vecField = new VectorField();
+            vecField.LoadFramesFromFolder("ParticleSystem/explosion_voxels", 50);
             // Starts with frame 0. bindPhysicsUniforms replaces the voxel data on every step.
-            velFieldTexture = texGen.gen3dTexture(vf.getWidth(), vf.getHeight(), vf.getDepth(), vf.getVoxelDataForFrame(0));
-            vecField = vf;
+            velFieldTexture = texGen.gen3dTexture(vecField.getWidth(), vecField.getHeight(), vecField.getDepth(), vecField.getVoxelDataForFrame(0));
         }
 
         /// <summary>
@@ -327,7 +326,7 @@ namespace GpuBoids {
 
             //Draw quad
             GL.DrawElements(PrimitiveType.TriangleStrip,
-                4, DrawElementsType.UnsignedInt, 0);
+                debugTriangleStripVertInds.Length, DrawElementsType.UnsignedInt, 0);
 
             GL.GetError();
             GL.DisableVertexAttribArray(0);
@@ -438,7 +437,7 @@ namespace GpuBoids {
             //Set the simulation time
             GL.Uniform1(timeUniform, (float)time/ 1000.0f);
             GL.Uniform1(timeDeltaUniform, (float)timeDelta / 1000.0f);
-            GL.Uniform1(simStartUniform, (float)simStartTime);
+            GL.Uniform1(simStartUniform, simStartTime);
 
             //Fragment texture width
             GL.Uniform1(fragTexWidth, texwidth);
@@ -476,9 +475,8 @@ namespace GpuBoids {
             GL.Uniform1(prevTex2Uniform, 1);
 
             //Bind the vector field texture
-            VectorField vf = this.vecField;
             // Picks the explosion frame from time in seconds, using the arguments 1.0 and 25.
-            int frame = vf.getVecFieldFrame((float)time/1000.0f, 1.0f, 25f);
+            int frame = vecField.getVecFieldFrame((float)time/1000.0f, 1.0f, 25f);
 
             // After 3001 ms (simStartTime + 1000 + 2000), the field is held at frame 0. Comparing
             // this value in ms with simStartTime, which is 1.0 and sent to the shader as is, mixes
@@ -489,7 +487,7 @@ namespace GpuBoids {
 
             // Uploads the chosen frame's voxels into the existing 3D texture on every physics
             // step.
-            texGen.update3dTexture(velFieldTexture, vf.getWidth(), vf.getHeight(), vf.getDepth(), vf.getVoxelDataForFrame(frame));
+            texGen.update3dTexture(velFieldTexture, vecField.getWidth(), vecField.getHeight(), vecField.getDepth(), vecField.getVoxelDataForFrame(frame));
 
             GL.ActiveTexture(TextureUnit.Texture2);
             GL.BindTexture(TextureTarget.Texture3D, velFieldTexture);

@@ -47,7 +47,7 @@ namespace GpuBoids
             GL.BindBuffer(BufferTarget.ArrayBuffer, vertexBufferHandle);
 
             // Immutable storage sized 36 bytes per vertex, so 1,000 vertices take 36,000 bytes.
-            GL.NamedBufferStorage(vertexBufferHandle, 36 * vertices.Length, vertices, BufferStorageFlags.MapWriteBit);
+            GL.NamedBufferStorage(vertexBufferHandle, VertexEntry.size * vertices.Length, vertices, BufferStorageFlags.MapWriteBit);
 
             GL.VertexArrayAttribBinding(vertexArrayHandle, 0, 0);
             GL.EnableVertexArrayAttrib(vertexArrayHandle, 0);
@@ -63,7 +63,7 @@ namespace GpuBoids
 
             // All three attributes read through binding point 0, which starts at the beginning of
             // the buffer and steps 36 bytes per vertex.
-            GL.VertexArrayVertexBuffer(vertexArrayHandle, 0, vertexBufferHandle, IntPtr.Zero, 36);
+            GL.VertexArrayVertexBuffer(vertexArrayHandle, 0, vertexBufferHandle, IntPtr.Zero, VertexEntry.size);
 
         }
 
@@ -189,7 +189,7 @@ namespace GpuBoids
                             bitmapData[count++] = *scan0 / 255f;
                             bitmapData[count++] = 1.0f;
 
-                            scan0 += 3;//R+G+B
+                            scan0 += bytePerPixel;//R+G+B
                         }
                         //skip row padding
                         scan0 += padding;

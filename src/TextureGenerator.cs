@@ -116,7 +116,7 @@ namespace GpuBoids
                  DrawBuffersEnum.ColorAttachment1
             };
             // Without this only attachment 0 would receive output.
-            GL.DrawBuffers(2, buffers);
+            GL.DrawBuffers(buffers.Length, buffers);
             // An incomplete framebuffer is only reported on the console; the id is still returned.
             if (GL.CheckFramebufferStatus(FramebufferTarget.Framebuffer) != FramebufferErrorCode.FramebufferComplete)
             {
@@ -146,7 +146,7 @@ namespace GpuBoids
                  DrawBuffersEnum.ColorAttachment1,
                  DrawBuffersEnum.ColorAttachment2
             };
-            GL.DrawBuffers(3, buffers);
+            GL.DrawBuffers(buffers.Length, buffers);
             if (GL.CheckFramebufferStatus(FramebufferTarget.Framebuffer) != FramebufferErrorCode.FramebufferComplete)
             {
                 System.Console.WriteLine("Error creating nearest neighbour fbo!");

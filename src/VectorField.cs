@@ -55,17 +55,15 @@ namespace GpuBoids
         {
             this.maxFrames = maxFrames;
 
-            DirectoryInfo d = new DirectoryInfo(folder);
-            FileInfo[] Files = d.GetFiles("*.txt").OrderBy(f => f.Name, StringComparer.Ordinal).ToArray();
+            DirectoryInfo directory = new DirectoryInfo(folder);
+            FileInfo[] files = directory.GetFiles("*.txt").OrderBy(f => f.Name, StringComparer.Ordinal).ToArray();
             frameVoxels = new List<float[]>();
 
             int i = 0;
-            foreach (FileInfo file in Files)
+            foreach (FileInfo file in files)
             {
                 if (i >= maxFrames) break;
-                String shortName = file.Name;
-                String longName = Path.Combine(folder, shortName);
-                frameVoxels.Add(LoadFromFile(longName));
+                frameVoxels.Add(LoadFromFile(Path.Combine(folder, file.Name)));
                 ++i;
             }
         }
@@ -102,7 +100,7 @@ namespace GpuBoids
         public int getVecFieldFrame(float time, float startTime, float fps)
         {
             float animTime = Math.Max(time - startTime, 0);
-            float totalVecFieldTime = frameVoxels.Count / (float)fps;
+            float totalVecFieldTime = frameVoxels.Count / fps;
             float loops = animTime / totalVecFieldTime;
 
             return (int)Math.Floor((loops - (float)Math.Floor(loops)) * frameVoxels.Count);
