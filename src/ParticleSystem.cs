@@ -21,7 +21,7 @@ namespace GpuBoids {
         /// 81-cell-wide cube grid.
         /// </summary>
         int nnTexWidth = 729;
-        int nncubeWidth = 81;
+        int nnCubeWidth = 81;
         int lightVolTexWidth = 512;
 
         int posTexID_A;
@@ -392,7 +392,7 @@ namespace GpuBoids {
 
             //Fragment texture width
             GL.Uniform1(fragTexWidth, nnTexWidth);
-            GL.Uniform1(cubeWidthId, nncubeWidth);
+            GL.Uniform1(cubeWidthId, nnCubeWidth);
 
             //Positions from previous time step
             GL.ActiveTexture(TextureUnit.Texture0);
@@ -424,10 +424,10 @@ namespace GpuBoids {
             int targetPosUniform = GL.GetUniformLocation(physShaderProgram, "targetPos");
             int prevTex1Uniform = GL.GetUniformLocation(physShaderProgram, "prevPosTex");
             int prevTex2Uniform = GL.GetUniformLocation(physShaderProgram, "prevVelTex");
-            int prevTex3Uniform = GL.GetUniformLocation(physShaderProgram, "velFieldTex");
-            int prevTex4Uniform = GL.GetUniformLocation(physShaderProgram, "nnCountTex");
-            int prevTex5Uniform = GL.GetUniformLocation(physShaderProgram, "nnVelTex");
-            int prevTex6Uniform = GL.GetUniformLocation(physShaderProgram, "nnPosTex");
+            int velFieldTexUniform = GL.GetUniformLocation(physShaderProgram, "velFieldTex");
+            int nnCountTexUniform = GL.GetUniformLocation(physShaderProgram, "nnCountTex");
+            int nnVelTexUniform = GL.GetUniformLocation(physShaderProgram, "nnVelTex");
+            int nnPosTexUniform = GL.GetUniformLocation(physShaderProgram, "nnPosTex");
             int nnTexWidthUniform = GL.GetUniformLocation(physShaderProgram, "nnTexWidth");
             int nnCubeWidthUniform = GL.GetUniformLocation(physShaderProgram, "cubeRes");
 
@@ -491,23 +491,23 @@ namespace GpuBoids {
 
             GL.ActiveTexture(TextureUnit.Texture2);
             GL.BindTexture(TextureTarget.Texture3D, velFieldTexture);
-            GL.Uniform1(prevTex3Uniform, 2);
+            GL.Uniform1(velFieldTexUniform, 2);
 
             //Bind the texture with nearest neighbour data
             GL.ActiveTexture(TextureUnit.Texture3);
             GL.BindTexture(TextureTarget.Texture2D, nnCountTexID);
-            GL.Uniform1(prevTex4Uniform, 3);
+            GL.Uniform1(nnCountTexUniform, 3);
 
             GL.ActiveTexture(TextureUnit.Texture4);
             GL.BindTexture(TextureTarget.Texture2D, nnVelTexID);
-            GL.Uniform1(prevTex5Uniform, 4);
+            GL.Uniform1(nnVelTexUniform, 4);
 
             GL.ActiveTexture(TextureUnit.Texture5);
             GL.BindTexture(TextureTarget.Texture2D, nnPosTexID);
-            GL.Uniform1(prevTex6Uniform, 5);
+            GL.Uniform1(nnPosTexUniform, 5);
 
             GL.Uniform1(nnTexWidthUniform, nnTexWidth);
-            GL.Uniform1(nnCubeWidthUniform, nncubeWidth);
+            GL.Uniform1(nnCubeWidthUniform, nnCubeWidth);
 
             GL.GetError();
         }
@@ -553,7 +553,7 @@ namespace GpuBoids {
 
             GL.UniformMatrix4(mvpUniform, false, ref mvp);
             GL.Uniform1(nnTexWidthUniform, nnTexWidth);
-            GL.Uniform1(nnCubeWidthUniform, nncubeWidth);
+            GL.Uniform1(nnCubeWidthUniform, nnCubeWidth);
         
             GL.GetError();
         }

@@ -15,7 +15,7 @@ namespace GpuBoids
         private PolygonObject ceil_light = null;
         private ShaderProgram textureShaderProgram = null;
         private ShaderProgram fftShaderProgram = null;
-        private readonly List<PolygonObject> sphereObjecs = new List<PolygonObject>();
+        private readonly List<PolygonObject> sphereObjects = new List<PolygonObject>();
 
         private Vector3 lightAmbientIntensity = new Vector3(0.1f, 0.1f, 0.1f);// La
         private Vector3 lightDiffuseIntensity = new Vector3(0.5f, 0.5f, 0.5f);// Ld
@@ -108,7 +108,7 @@ namespace GpuBoids
 
             for (int i = 0; i < spherePositions.Length; i++)
             {
-                sphereObjecs.Add(new ObjFilePolygonObject(
+                sphereObjects.Add(new ObjFilePolygonObject(
                     fftShaderProgram.getProgramHandle(),
                     "PolygonSystem/resources/room_scene/sphere.obj",
                     spherePositions[i],
@@ -162,7 +162,7 @@ namespace GpuBoids
             ceil_light.Draw();
 
             int sphereCount = 0;
-            foreach (var sphere in sphereObjecs)
+            foreach (var sphere in sphereObjects)
             {
                 bindCommonUniforms(sphere, viewMatrix, projectionMatrix, cameraPos, lightPos);
 
@@ -209,7 +209,7 @@ namespace GpuBoids
 
             // Render scene from the light's view
             depthCubeRenderer.DrawDepthMap(room, lightPos, near, far);
-            foreach (var sphere in sphereObjecs)
+            foreach (var sphere in sphereObjects)
             {
                 depthCubeRenderer.DrawDepthMap(sphere, lightPos, near, far);
             }
@@ -249,7 +249,7 @@ namespace GpuBoids
         /// </summary>
         public void Dispose()
         {
-            foreach (var sphere in sphereObjecs)
+            foreach (var sphere in sphereObjects)
             {
                 sphere.Dispose();
             }
