@@ -11,7 +11,7 @@ namespace GpuBoids
         /// <summary>
         /// Dimensions are those of the most recently loaded file.
         /// </summary>
-        private int w, h, d, maxFrames;
+        private int w, h, d;
         private float[] voxels;
         private List<float[]> frameVoxels;
 
@@ -53,8 +53,6 @@ namespace GpuBoids
         /// </summary>
         public void LoadFramesFromFolder(String folder, int maxFrames = 50)
         {
-            this.maxFrames = maxFrames;
-
             DirectoryInfo directory = new DirectoryInfo(folder);
             FileInfo[] files = directory.GetFiles("*.txt").OrderBy(f => f.Name, StringComparer.Ordinal).ToArray();
             frameVoxels = new List<float[]>();
